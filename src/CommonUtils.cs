@@ -49,7 +49,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex
 			return result;
 		}
 
-		public static byte[] CalcSha1(byte[] data)
+		public static byte[] CalcSha1(this byte[] data)
 		{
 			using (var sha1 = new SHA1CryptoServiceProvider())
 				return sha1.ComputeHash(data);

@@ -726,7 +726,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex
         isRegistered = false;
       // если последней в ФМ найдена та же самая транзакция, для проверки
       else if(lastTransactionInFm.TransactionNumber == transaction.TransactionNumberBefore + 1
-              && lastTransactionInFm.Sum == transaction.Sum
+              && (long) lastTransactionInFm.Sum == transaction.Sum
               && lastTransactionInFm.TransactionType == transaction.FmTransactionType
               && lastSessionInFm.Number == transaction.SessionNumberBefore)
         isRegistered = true;

@@ -14,19 +14,19 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex
         /// These descriptors supply the lookup names; the values themselves come from
         /// cashRegisterSettings.Settings.
         /// </summary>
-        private static readonly DeviceStringSetting Address = new DeviceStringSetting
+        internal static readonly DeviceStringSetting Address = new DeviceStringSetting
         {
             Name = "ServerAddress",
             Label = PluginResources.ServerAddress,
         };
 
-        private static readonly DeviceStringSetting ServerPort = new DeviceStringSetting
+        internal static readonly DeviceStringSetting ServerPort = new DeviceStringSetting
         {
             Name = "ServerPort",
             Label = PluginResources.ServerPort
         };
 
-        private static readonly DeviceBooleanSetting IsBatchMode = new DeviceBooleanSetting
+        internal static readonly DeviceBooleanSetting IsBatchMode = new DeviceBooleanSetting
         {
             Name = "IsBatchMode",
             Value = false,

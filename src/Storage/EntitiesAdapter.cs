@@ -104,7 +104,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex.Storage
 
 		public static string GetQrCode(Transaction transaction)
 		{
-			return CommonUtils.DataToHex(transaction.FmResponseData);
+			return CommonUtils.DataToHex(transaction.FmResponseData, string.Empty);
 		}
 
 
@@ -211,7 +211,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex.Storage
 				throw new InvalidOperationException("Operation is not registered in FM");
 			// Only the transaction carrying the receipt, at the full detail level, gets the
 			// receipt bytes appended after the module response.
-			var data = transaction.IsReceiptPresent && transaction.FmDetailLevel == (int)FmDetailLevel.Value ? transaction.FmResponseData.Concat(transaction.ReceiptText) : transaction.FmResponseData;
+			var data = transaction.IsReceiptPresent && transaction.FmDetailLevel == (int)FmDetailLevel.Detailed ? transaction.FmResponseData.Concat(transaction.ReceiptText) : transaction.FmResponseData;
 			var request = new ServerRequestPacket { Data = data };
 			return request;
 		}
@@ -239,8 +239,8 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex.Storage
 				throw new InvalidOperationException("Transaction is not registered in FM");
 
 			var fmTransactionsData = transactions.SelectMany(t => {
-				var chunkLength = t.FmDetailLevel == (int)FmDetailLevel.Value ? TransactionWithReceiptToServerLength : TransactionToServerLength;
-				return t.IsReceiptPresent && t.FmDetailLevel == (int)FmDetailLevel.Value
+				var chunkLength = t.FmDetailLevel == (int)FmDetailLevel.Detailed ? TransactionWithReceiptToServerLength : TransactionToServerLength;
+				return t.IsReceiptPresent && t.FmDetailLevel == (int)FmDetailLevel.Detailed
 					? t.FmResponseData.Take(chunkLength).Concat(t.ReceiptText)
 					: t.FmResponseData.Take(chunkLength);
 			});
