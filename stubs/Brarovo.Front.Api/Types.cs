@@ -231,8 +231,8 @@ namespace Brarovo.Front.Api.Data.Device.Tasks
         public decimal CashPayment { get; set; }
         public decimal PrepaymentSum { get; set; }
         public bool PrintVat { get; set; }
-        public decimal? DiscountSum { get; set; }
-        public decimal? IncreaseSum { get; set; }
+        public decimal DiscountSum { get; set; }
+        public decimal IncreaseSum { get; set; }
     }
 
     public class ChequeSale

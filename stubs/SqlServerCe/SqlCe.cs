@@ -14,14 +14,10 @@ namespace System.Data.SqlServerCe
 {
     public sealed class SqlCeConnection : DbConnection
     {
-        private readonly SqliteConnection inner;
+        private SqliteConnection inner;
         private string connectionString;
 
-        public SqlCeConnection(string connectionString)
-        {
-            this.connectionString = connectionString;
-            inner = new SqliteConnection("Data Source=" + GetDataSource(connectionString) + ";Version=3");
-        }
+        public SqlCeConnection(string connectionString) => ConnectionString = connectionString;
 
         internal static string GetDataSource(string connectionString)
         {
@@ -34,7 +30,12 @@ namespace System.Data.SqlServerCe
         public override string ConnectionString
         {
             get => connectionString;
-            set => throw new NotSupportedException("The connection string is given to the constructor.");
+            set
+            {
+                inner?.Dispose();
+                inner = new SqliteConnection("Data Source=" + GetDataSource(value) + ";Version=3");
+                connectionString = value;
+            }
         }
 
         public override string Database => string.Empty;

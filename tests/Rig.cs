@@ -1,0 +1,131 @@
+// Test helpers: the card stand-in as a process of the test's own, and the front program's part
+// as the example does it (PluginFactory's default settings, pointed at the server stand-in).
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Brarovo.Front.Api;
+using Brarovo.Front.Api.Data.Device.Settings;
+using Brarovo.Front.Api.UzFiscalModuleDalvobex;
+using Brarovo.Front.Api.UzFiscalModuleDalvobex.Drivers;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace UzFiscalModule.Tests
+{
+    public sealed class Card : IDisposable
+    {
+        private static int inserted;
+        private readonly Process process;
+
+        public string Serial { get; }
+
+        /// <summary>Inserts a new card and waits until the reader answers with it.</summary>
+        public Card(string detailLevel = "normal", long maxSum = 10000000000)
+        {
+            Serial = $"UZ-TEST-{Process.GetCurrentProcess().Id}-{Interlocked.Increment(ref inserted)}";
+            process = Process.Start(new ProcessStartInfo("python3",
+                $"\"{Path.Combine(Rig.Root, "stubs", "fiscal-card", "card.py")}\" --detail-level {detailLevel} --serial {Serial} --max-sum {maxSum}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            var deadline = DateTime.Now.AddSeconds(20);
+            while (true)
+            {
+                try
+                {
+                    using (var driver = new FmDriver { ReaderName = string.Empty })
+                        if (driver.GetModuleInfo().SerialNumber == Serial)
+                            return;
+                }
+                catch (Exception) when (DateTime.Now < deadline)
+                {
+                }
+                if (DateTime.Now > deadline)
+                    throw new TimeoutException("The card stand-in did not answer in the reader.");
+                Thread.Sleep(200);
+            }
+        }
+
+        /// <summary>Takes the card out of the reader.</summary>
+        public void Dispose()
+        {
+            if (process.HasExited)
+                return;
+            process.Kill();
+            process.WaitForExit();
+            Thread.Sleep(300);
+        }
+    }
+
+    /// <summary>A till: a card in the reader, a storage folder and the device that PluginFactory creates.</summary>
+    public sealed class Rig : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        public static int ServerPort => int.Parse(Environment.GetEnvironmentVariable("OFM_SERVER_PORT") ?? "17011");
+
+        public Card Card { get; }
+        public string Storage { get; }
+        public UzCashRegister Device { get; }
+
+        public Rig(string detailLevel = "normal", bool batchMode = false, string port = null, bool start = true)
+        {
+            Card = new Card(detailLevel);
+            Storage = Path.Combine(Path.GetTempPath(), "uzfm-test-" + Guid.NewGuid().ToString("N"));
+            PluginContext.Integration.DataStorageDirectoryPath = Storage;
+            try
+            {
+                Device = (UzCashRegister) new PluginFactory().Create(Guid.NewGuid(), Settings(batchMode, port ?? ServerPort.ToString()));
+                if (start)
+                    Device.Start();
+            }
+            catch
+            {
+                Card.Dispose();
+                throw;
+            }
+        }
+
+        public static CashRegisterSettings Settings(bool batchMode, string port)
+        {
+            var settings = new PluginFactory().DefaultDeviceSettings;
+            settings.Settings.OfType<DeviceStringSetting>().Single(s => s.Name == "ServerAddress").Value = "127.0.0.1";
+            settings.Settings.OfType<DeviceStringSetting>().Single(s => s.Name == "ServerPort").Value = port;
+            settings.Settings.OfType<DeviceBooleanSetting>().Single(s => s.Name == "IsBatchMode").Value = batchMode;
+            return settings;
+        }
+
+        /// <summary>Waits for what the background actions do.</summary>
+        public static void WaitFor(Func<bool> condition, int seconds = 20)
+        {
+            var deadline = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < deadline, "The background action did not finish in time.");
+                Thread.Sleep(100);
+            }
+        }
+
+        public void Dispose()
+        {
+            Device.Stop();
+            Card.Dispose();
+        }
+
+        private static string FindRoot()
+        {
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs", "fiscal-card")))
+                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+            return dir;
+        }
+    }
+}
