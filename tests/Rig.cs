@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Resources;
 using System.Threading;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Device.Settings;
@@ -76,9 +77,11 @@ namespace UzFiscalModule.Tests
         public string Storage { get; }
         public UzCashRegister Device { get; }
 
-        public Rig(string detailLevel = "normal", bool batchMode = false, string port = null, bool start = true)
+        public Rig(string detailLevel = "normal", bool batchMode = false, string port = null, bool start = true, bool insertCard = true)
         {
             Card = new Card(detailLevel);
+            if (!insertCard)
+                Card.Dispose();
             Storage = Path.Combine(Path.GetTempPath(), "uzfm-test-" + Guid.NewGuid().ToString("N"));
             PluginContext.Integration.DataStorageDirectoryPath = Storage;
             try
@@ -101,6 +104,27 @@ namespace UzFiscalModule.Tests
             settings.Settings.OfType<DeviceStringSetting>().Single(s => s.Name == "ServerPort").Value = port;
             settings.Settings.OfType<DeviceBooleanSetting>().Single(s => s.Name == "IsBatchMode").Value = batchMode;
             return settings;
+        }
+
+        /// <summary>The plug-in's own text of a resource, as the cashier sees it.</summary>
+        public static string Text(string name) =>
+            new ResourceManager("Brarovo.Front.Api.UzFiscalModuleDalvobex.Resources.PluginResources", typeof(UzCashRegister).Assembly).GetString(name);
+
+        /// <summary>What the plug-in logs while action runs.</summary>
+        public static string CaptureLog(Action action)
+        {
+            var original = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(log));
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(original);
+            }
+            return log.ToString();
         }
 
         /// <summary>Waits for what the background actions do.</summary>
