@@ -10,6 +10,7 @@ using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Device.Settings;
 using Brarovo.Front.Api.UzFiscalModuleDalvobex;
 using Brarovo.Front.Api.UzFiscalModuleDalvobex.Drivers;
+using Brarovo.Front.Api.UzFiscalModuleDalvobex.Serializers;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -104,6 +105,19 @@ namespace UzFiscalModule.Tests
             settings.Settings.OfType<DeviceStringSetting>().Single(s => s.Name == "ServerPort").Value = port;
             settings.Settings.OfType<DeviceBooleanSetting>().Single(s => s.Name == "IsBatchMode").Value = batchMode;
             return settings;
+        }
+
+        /// <summary>Registers a transaction in the card past the device, as another till would.</summary>
+        public static FmTransactionResponse RegisterOnCard(ulong sum, FmTransactionType type = FmTransactionType.CashSale)
+        {
+            using (var driver = new FmDriver {ReaderName = string.Empty})
+                return driver.RegisterTransaction(new FmRegisterTransactionRequest {TransactionType = type, Sum = sum, DateTime = DateTime.Now});
+        }
+
+        public static FmGetModuleInfoResponse ModuleInfo()
+        {
+            using (var driver = new FmDriver {ReaderName = string.Empty})
+                return driver.GetModuleInfo();
         }
 
         /// <summary>The plug-in's own text of a resource, as the cashier sees it.</summary>
