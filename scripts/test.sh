@@ -12,7 +12,7 @@ start_server normal || exit 1
 mono "$(xunit_console)" tests/bin/Release/net48/Tests.dll -parallel none > "$RUN_DIR/tests.log" 2>&1
 status=$?
 cp "$RUN_DIR/tests.log" "$ROOT/tests/bin/tests.log"
-grep -vE '^[0-9]{2}:[0-9]{2}:[0-9]{2}\.[0-9]{3} (INFO|WARN|ERROR) |^PRINT |^<' "$RUN_DIR/tests.log"
+grep -vE '^[0-9]{2}:[0-9]{2}:[0-9]{2}\.[0-9]{3} (INFO|WARN|ERROR) |^PRINT |^ *<' "$RUN_DIR/tests.log"
 summary=$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$RUN_DIR/tests.log" | tail -n 1)
 if [ -z "$summary" ]; then echo "0 passed, 1 failed"; exit 1; fi
 read -r total errors failed skipped <<< "$(echo "$summary" | sed -E 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/')"

@@ -1,6 +1,7 @@
 // Test helpers: the card stand-in as a process of the test's own, and the front program's part
 // as the example does it (PluginFactory's default settings, pointed at the server stand-in).
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,6 +9,9 @@ using System.Resources;
 using System.Threading;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Device.Settings;
+using Brarovo.Front.Api.Data.Device.Tasks;
+using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.UzFiscalModuleDalvobex;
 using Brarovo.Front.Api.UzFiscalModuleDalvobex.Drivers;
 using Brarovo.Front.Api.UzFiscalModuleDalvobex.Serializers;
@@ -78,9 +82,10 @@ namespace UzFiscalModule.Tests
         public string Storage { get; }
         public UzCashRegister Device { get; }
 
-        public Rig(string detailLevel = "normal", bool batchMode = false, string port = null, bool start = true, bool insertCard = true)
+        public Rig(string detailLevel = "normal", bool batchMode = false, string port = null, bool start = true, bool insertCard = true,
+            long maxSum = 10000000000)
         {
-            Card = new Card(detailLevel);
+            Card = new Card(detailLevel, maxSum);
             if (!insertCard)
                 Card.Dispose();
             Storage = Path.Combine(Path.GetTempPath(), "uzfm-test-" + Guid.NewGuid().ToString("N"));
@@ -114,6 +119,29 @@ namespace UzFiscalModule.Tests
                 return driver.RegisterTransaction(new FmRegisterTransactionRequest {TransactionType = type, Sum = sum, DateTime = DateTime.Now});
         }
 
+        /// <summary>A sale of two items, 95000.00 with VAT rates 12 and 0, paid 60000.00 cash and 40000.00 by card.</summary>
+        public static ChequeTask Sale(bool addOrder = true)
+        {
+            var task = new ChequeTask
+            {
+                OrderId = Guid.NewGuid(), CashierName = "Кассир", OrderNumber = 7, TableNumber = "3", PrintVat = true,
+                Sales = new List<ChequeSale>
+                {
+                    new ChequeSale {Name = "Плов", Code = "1", Price = 45000, Amount = 2, Sum = 90000, Vat = 12},
+                    new ChequeSale {Name = "Чай", Code = "2", Price = 5000, Amount = 1, Sum = 5000, Vat = 0},
+                },
+                CashPayment = 60000,
+                CardPayments = new List<ChequeCardPayment> {new ChequeCardPayment {Name = "Humo", Sum = 40000}}
+            };
+            if (addOrder)
+                PluginContext.Operations.AddOrder(new Order
+                {
+                    Id = task.OrderId, OpenTime = new DateTime(2026, 12, 13, 12, 0, 0), Waiter = new User {Name = "Азиз"},
+                    Guests = new List<IUser> {new User {Name = "1"}, new User {Name = "2"}}
+                });
+            return task;
+        }
+
         public static FmGetModuleInfoResponse ModuleInfo()
         {
             using (var driver = new FmDriver {ReaderName = string.Empty})
@@ -124,8 +152,8 @@ namespace UzFiscalModule.Tests
         public static string Text(string name) =>
             new ResourceManager("Brarovo.Front.Api.UzFiscalModuleDalvobex.Resources.PluginResources", typeof(UzCashRegister).Assembly).GetString(name);
 
-        /// <summary>What the plug-in logs while action runs.</summary>
-        public static string CaptureLog(Action action)
+        /// <summary>What the plug-in logs while action runs, and after it until the log shows what until waits for.</summary>
+        public static string CaptureLog(Action action, Func<string, bool> until = null)
         {
             var original = Console.Out;
             var log = new StringWriter();
@@ -133,6 +161,8 @@ namespace UzFiscalModule.Tests
             try
             {
                 action();
+                if (until != null)
+                    WaitFor(() => until(log.ToString()));
             }
             finally
             {

@@ -291,7 +291,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex.Serializers {
 		[FmField(Index = 4)]
 		public UInt32 ZReportNumber;
 		[FmField(Index = 5)]
-		private byte transactionType;
+		protected byte transactionType;
 		public FmTransactionType TransactionType { get { return (FmTransactionType)transactionType; } set { transactionType = (byte)value; } }
 		[FmField(Index = 6, Length = 6)]
 		public UInt64 Sum;
@@ -306,7 +306,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex.Serializers {
 		/// with the card's reply.
 		/// </summary>
 		[FmField(Index = 10)]
-		private ushort reserved1;
+		protected ushort reserved1;
 		/// <summary>
 		/// Index 20 keeps the signature last, after fields 11 and 12 added by the receipt subclass.
 		/// </summary>
