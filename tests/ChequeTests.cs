@@ -36,7 +36,7 @@ namespace UzFiscalModule.Tests
 
                 var receipt = log.Substring(log.IndexOf("PRINT receipt", StringComparison.Ordinal));
                 foreach (var part in new[] {"<center>" + Rig.Text("OrderPaymentReceipt"), "13.12.2026 12:00", string.Format(Rig.Text("BillHeaderWaiterPattern"), "Азиз"),
-                    string.Format(Rig.Text("GuestsPattern"), 2), "<ct>Плов</ct>", "90000.00", Rig.Text("VatSum"), "95000.00", "<qrcode>"})
+                    string.Format(Rig.Text("GuestsPattern"), 2), "<ct>Плов</ct>", "90000.00", "<ct>-5000.00</ct>", Rig.Text("VatSum"), "95000.00", "<qrcode>"})
                     Assert.Contains(part, receipt);
                 Assert.Contains($"left=\"{Rig.Text("Cash")}\" right=\"55000.00\"", log);
                 Assert.Contains("left=\"Humo\" right=\"40000.00\"", log);
@@ -44,6 +44,13 @@ namespace UzFiscalModule.Tests
                 // The same cheque again: the stored transactions are reused, nothing is registered twice.
                 Assert.Equal(2, rig.Device.DoCheque(task, null).DocumentNumber);
                 Assert.Equal(2u, Rig.ModuleInfo().LastTransactionNumber);
+
+                task.IsRefund = true;
+                task.CardPayments.Clear();
+                task.CashPayment = 95000;
+                Assert.Equal(3, rig.Device.DoCheque(task, null).DocumentNumber);
+                using (var storage = new TransactionStorage(rig.Storage))
+                    Assert.Equal(FmTransactionType.CashRefund, storage.Get(task.OrderId, false, true).Single().FmTransactionType);
             }
         }
 

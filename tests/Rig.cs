@@ -119,7 +119,7 @@ namespace UzFiscalModule.Tests
                 return driver.RegisterTransaction(new FmRegisterTransactionRequest {TransactionType = type, Sum = sum, DateTime = DateTime.Now});
         }
 
-        /// <summary>A sale of two items, 95000.00 with VAT rates 12 and 0, paid 60000.00 cash and 40000.00 by card.</summary>
+        /// <summary>A sale of two items, 95000.00 after a discount of 5000.00, with VAT rates 12 and 0, paid 60000.00 cash and 40000.00 by card.</summary>
         public static ChequeTask Sale(bool addOrder = true)
         {
             var task = new ChequeTask
@@ -130,6 +130,7 @@ namespace UzFiscalModule.Tests
                     new ChequeSale {Name = "Плов", Code = "1", Price = 45000, Amount = 2, Sum = 90000, Vat = 12},
                     new ChequeSale {Name = "Чай", Code = "2", Price = 5000, Amount = 1, Sum = 5000, Vat = 0},
                 },
+                DiscountSum = 5000,
                 CashPayment = 60000,
                 CardPayments = new List<ChequeCardPayment> {new ChequeCardPayment {Name = "Humo", Sum = 40000}}
             };

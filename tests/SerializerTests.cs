@@ -52,6 +52,22 @@ namespace UzFiscalModule.Tests
         }
 
         [Fact]
+        public void FmSerializerReadsAReceiptRegistrationAnswerAtTheCardsOffsets()
+        {
+            var data = new byte[] {0, 0, 3, 233, 1, 0, 0, 0, 5, 0, 0, 0, 2, 0, 0, 0, 1, 3, 0, 0, 0, 0, 0x30, 0x39, 0, 0, 0, 0, 0, 7}
+                .Concat(new byte[] {26, 12, 13, 18, 30, 5, 0, 0, 0, 1}).Concat(Enumerable.Repeat((byte) 0xAB, 20)).Concat(Enumerable.Repeat((byte) 0xCD, 128)).ToArray();
+
+            var answer = FmSerializer.Deserialize<FmTransactionWithReceiptResponse>(data);
+
+            Assert.Equal((5u, 1u, FmTransactionType.NonCashRefund), (answer.TransactionNumber, answer.ZReportNumber, answer.TransactionType));
+            Assert.Equal((12345ul, 7ul), (answer.Sum, answer.VatSum));
+            Assert.Equal(new DateTime(2026, 12, 13, 18, 30, 5), answer.DateTime);
+            Assert.True(answer.IsReceiptPresent);
+            Assert.Equal(Enumerable.Repeat((byte) 0xAB, 20), answer.ReceiptSha1);
+            Assert.Equal(Enumerable.Repeat((byte) 0xCD, 128), answer.Signature);
+        }
+
+        [Fact]
         public void ServerSerializerFramesRequestsAndReadsDataAndErrorReplies()
         {
             Assert.Equal(new byte[] {0x46, 0, 0, 0, 3, 7, 8, 9}, ServerSerializer.Serialize(new ServerRequestPacket {Data = new byte[] {7, 8, 9}}));
