@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.UzFiscalModuleDalvobex;
 using Brarovo.Front.Api.UzFiscalModuleDalvobex.Drivers;
@@ -70,6 +73,34 @@ namespace UzFiscalModule.Tests
             }
             Assert.Equal(string.Format(Rig.Text("ErrorServerReturnCodeFormat"), (ServerErrorCode) 200),
                 Exceptions.ServerOperationException((ServerErrorCode) 200).Message);
+        }
+
+        [Fact]
+        public void AServerReplyInSeveralPiecesIsReadWhole()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var payload = Enumerable.Range(0, 1500).Select(i => (byte) i).ToArray();
+            var server = Task.Run(() =>
+            {
+                using (var peer = listener.AcceptTcpClient())
+                {
+                    var stream = peer.GetStream();
+                    stream.Read(new byte[64], 0, 64);
+                    var frame = ServerSerializer.Serialize(new ServerRequestPacket {Data = payload});
+                    stream.Write(frame, 0, 700);
+                    Thread.Sleep(300);
+                    stream.Write(frame, 700, frame.Length - 700);
+                    stream.Read(new byte[1], 0, 1);
+                }
+            });
+            using (var client = new OfmClientDriver {HostAddress = "127.0.0.1", HostPort = ((IPEndPoint) listener.LocalEndpoint).Port})
+            {
+                client.Connect();
+                Assert.Equal(payload, client.SendRequest(new ServerRequestPacket {Data = new byte[] {1, 2, 3}}).Data);
+            }
+            server.Wait();
+            listener.Stop();
         }
 
         [Fact]

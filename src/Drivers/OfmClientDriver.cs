@@ -101,14 +101,14 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex.Drivers
                 PluginContext.Log.Info("OfmClient.Request=" + CommonUtils.SerializeJson(request));
                 var requestBytes = ServerSerializer.Serialize(request);
                 stream.Write(requestBytes, 0, requestBytes.Length);
-                var buffer = new byte[1024];
                 // The timeout is set before every read, so a silent server ends the call with an
                 // IOException after 20 seconds, which is then reported as a request error.
                 stream.ReadTimeout = StreamReadTimeout;
-                // A single Read is taken as the whole reply, with at most 1024 bytes kept. A reply
-                // that arrives in pieces or runs longer reaches the deserializer cut short.
-                var numberOfBytesRead = stream.Read(buffer, 0, buffer.Length);
-                var responseBytes = buffer.Take(numberOfBytesRead).ToArray();
+                // The whole frame is read, however it arrives: the sync byte and the 4-byte payload
+                // length, then the payload. A reply without the sync byte goes on as it is.
+                var header = Read(5);
+                var length = header[0] == ServerSerializer.SyncByte ? (int)CommonUtils.DeserializeNumber(header.Skip(1), 4) : 0;
+                var responseBytes = header.Concat(Read(length)).ToArray();
                 var response = ServerSerializer.Deserialize(responseBytes);
                 PluginContext.Log.Info("OfmClient.Response=" + CommonUtils.SerializeJson(response));
                 // A reply that carries a server error code is thrown as a device error after it
@@ -132,6 +132,25 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex.Drivers
         public virtual void Dispose()
         {
             Disconnect();
+        }
+
+        /// <summary>
+        /// Reads count bytes from the stream; a server that closes the connection first is a network
+        /// error.
+        /// </summary>
+        private byte[] Read(int count)
+        {
+            var buffer = new byte[count];
+            for (var offset = 0; offset < count;)
+            {
+                var numberOfBytesRead = stream.Read(buffer, offset, count - offset);
+                if (numberOfBytesRead == 0)
+                {
+                    throw new System.IO.IOException("The server closed the connection");
+                }
+                offset += numberOfBytesRead;
+            }
+            return buffer;
         }
 
         /// <summary>

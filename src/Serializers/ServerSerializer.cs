@@ -22,7 +22,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex.Serializers
 
     public static class ServerSerializer
     {
-        private const Byte SyncByte = 0x46; // 'F' с точки зрения фискальника
+        internal const Byte SyncByte = 0x46; // 'F' с точки зрения фискальника
 
         public static Byte[] Serialize(ServerRequestPacket request)
         {
