@@ -460,9 +460,9 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex.Storage
                     }
                     catch (SqlCeInvalidDatabaseFormatException)
                     {
-                        using (var engine = new SqlCeEngine())
+                        using (var engine = new SqlCeEngine(context.Connection.ConnectionString))
                         {
-                            engine.Upgrade(context.Connection.ConnectionString);
+                            engine.Upgrade();
                         }
                     }
                 }

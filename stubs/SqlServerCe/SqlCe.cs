@@ -221,8 +221,6 @@ namespace System.Data.SqlServerCe
     {
         private readonly string connectionString;
 
-        public SqlCeEngine() { }
-
         public SqlCeEngine(string connectionString) => this.connectionString = connectionString;
 
         public void CreateDatabase()
@@ -237,9 +235,9 @@ namespace System.Data.SqlServerCe
         /// SQL CE converts a file of an older version in place. The stand-in's files have one
         /// format only, so a file that is refused as a database stays refused.
         /// </summary>
-        public void Upgrade(string destinationConnectionString)
+        public void Upgrade()
         {
-            using (var connection = new SqlCeConnection(destinationConnectionString))
+            using (var connection = new SqlCeConnection(connectionString))
                 connection.Open();
         }
 
