@@ -826,6 +826,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex
         lock(fmDriverLock)
         {
           fmDriver = new FmDriver {ReaderName = string.Empty};
+          disposables.Push(fmDriver);
           fmDriver.Connect();
 
           ReadSettings();
@@ -846,7 +847,6 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex
         recurringRemoveSession = new RecurringAction<Session, Unit>(
           RemoveSession_Select, RemoveSession_Process, fmDriverLock, TimeSpan.FromMinutes(1));
 
-        disposables.Push(fmDriver);
         disposables.Push(ofmDriver);
         disposables.Push(recurringRegisterTransaction);
         disposables.Push(recurringUploadTransaction);

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Device.Results;
@@ -71,6 +72,17 @@ namespace UzFiscalModule.Tests
                 var error = Assert.Throws<DeviceException>(() => rig.Device.Start());
                 Assert.StartsWith(Rig.Text("WinSCardErrorFormat").Substring(0, 20), error.Message);
                 Assert.Equal(State.Stopped, rig.Device.GetDeviceInfo().State);
+
+                // Each failed try releases the reader's context: a device or a driver that tries
+                // again and again keeps no more handles open.
+                var handles = Directory.GetFiles("/proc/self/fd").Length;
+                using (var driver = new FmDriver {ReaderName = string.Empty})
+                    for (var i = 0; i < 10; i++)
+                    {
+                        Assert.Throws<DeviceException>(() => rig.Device.Start());
+                        Assert.Throws<DeviceException>(() => driver.Connect());
+                    }
+                Assert.InRange(Directory.GetFiles("/proc/self/fd").Length, 0, handles + 3);
             }
         }
 

@@ -41,51 +41,57 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex.Drivers
 		/// <summary>Подключение к считывателю смарт-карт.</summary>
 		public void Connect()
 		{
-			if (connected)
+			// Under the driver's lock, so two threads that find it not connected do not both
+			// make a reader.
+			lock (gate)
 			{
-				return;
-			}
-			// A new SmartReader is created here, and the connected flag is set only after a reader
-			// and applet are selected, so a failed Connect leaves connected false and the next
-			// call retries from scratch.
-			reader = new SmartReader();
-			reader.EstablishResourceManagerContext();
-			if (string.IsNullOrEmpty(ReaderName))
-			{
-				var names = GetReaderNames();
-				if (!names.Any())
+				if (connected)
 				{
-					throw new DeviceException(Resources.PluginResources.ErrorDeviceNotConnected);
+					return;
 				}
-				// мы можем подключаться к разным считывателям
-				// при закрытии нашего плагина в течение нескольких секунд после закрытия от нашего плагина остается дескриптор
-				// и при переходе на начальную страницу и в течение этих нескольких секунд никакой плагин с интерфейсом не запускается на кассе 
-				// (и типа пользовательской панели и меню процессов с интерфейсом) из-за этого дескриптора
-				// чтобы не ждать пока закроется дескриптор, то мы можем переключиться на другой считыватель
-				foreach (var name in names)
+				// A new SmartReader is created here, and the connected flag is set only after a reader
+				// and applet are selected, so a failed Connect leaves connected false and the next
+				// call retries from scratch, releasing the reader that the failed call left.
+				Disconnect();
+				reader = new SmartReader();
+				reader.EstablishResourceManagerContext();
+				if (string.IsNullOrEmpty(ReaderName))
 				{
-					try
+					var names = GetReaderNames();
+					if (!names.Any())
 					{
-						CardConnect(name);
+						throw new DeviceException(Resources.PluginResources.ErrorDeviceNotConnected);
 					}
-					catch (DeviceException)
+					// мы можем подключаться к разным считывателям
+					// при закрытии нашего плагина в течение нескольких секунд после закрытия от нашего плагина остается дескриптор
+					// и при переходе на начальную страницу и в течение этих нескольких секунд никакой плагин с интерфейсом не запускается на кассе 
+					// (и типа пользовательской панели и меню процессов с интерфейсом) из-за этого дескриптора
+					// чтобы не ждать пока закроется дескриптор, то мы можем переключиться на другой считыватель
+					foreach (var name in names)
 					{
-						// Readers are tried in order and the first failure on a reader is
-						// swallowed; only the failure on the last name reaches the caller.
-						if (name == names.Last())
+						try
 						{
-							throw;
+							CardConnect(name);
 						}
-						continue;
+						catch (DeviceException)
+						{
+							// Readers are tried in order and the first failure on a reader is
+							// swallowed; only the failure on the last name reaches the caller.
+							if (name == names.Last())
+							{
+								throw;
+							}
+							continue;
+						}
+						break;
 					}
-					break;
 				}
+				else
+				{
+					CardConnect(ReaderName);
+				}
+				connected = true;
 			}
-			else
-			{
-				CardConnect(ReaderName);
-			}
-			connected = true;
 		}
 
 		/// <summary>Отключение от считывателя смарт-карт.</summary>
