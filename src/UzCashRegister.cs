@@ -983,7 +983,8 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex
         {
           // A failure or timeout here is tolerated as long as at least one of the cheque's
           // transactions reached Registered. Only those are printed.
-          recurringRegisterTransaction.Wait(null, registerTransactionTimeout);
+          if(!recurringRegisterTransaction.Wait(null, registerTransactionTimeout))
+            throw new DeviceException(PluginResources.ErrorRegisterTransactionTimeout);
           printTransactions = storage.Get(transactions.Select(t => t.Id)).ToArray();
         }
         catch(DeviceException)

@@ -1,7 +1,10 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading;
 using Brarovo.Front.Api.Exceptions;
+using Brarovo.Front.Api.UzFiscalModuleDalvobex;
 using Brarovo.Front.Api.UzFiscalModuleDalvobex.Serializers;
 using Brarovo.Front.Api.UzFiscalModuleDalvobex.Storage;
 using Xunit;
@@ -101,6 +104,25 @@ namespace UzFiscalModule.Tests
                 using (var storage = new TransactionStorage(rig.Storage))
                     Assert.Empty(storage.Get(task.OrderId, false, false));
                 Assert.Equal(0u, Rig.ModuleInfo().LastTransactionNumber);
+            }
+        }
+
+        [Fact]
+        public void AChequeNotRegisteredInTimeFailsWithItsMessage()
+        {
+            using (var rig = new Rig())
+            {
+                var task = Rig.Sale();
+                // The card answers the registration later than the cheque waits.
+                var registration = (RecurringAction<Transaction, FmTransactionResponse>) typeof(UzCashRegister)
+                    .GetField("recurringRegisterTransaction", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rig.Device);
+                var answer = new ManualResetEvent(false);
+                registration.OnSelected += transaction => answer.WaitOne(transaction == null ? 0 : 30000);
+                var error = Assert.Throws<DeviceException>(() => rig.Device.DoCheque(task, null));
+                Assert.Equal(Rig.Text("ErrorRegisterTransactionTimeout"), error.Message);
+                answer.Set();
+                using (var storage = new TransactionStorage(rig.Storage))
+                    Rig.WaitFor(() => storage.Get(task.OrderId, false, false).All(t => t.RegistrationInFmStatus == RegistrationInFmStatus.Registered));
             }
         }
 
