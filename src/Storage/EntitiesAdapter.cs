@@ -117,9 +117,8 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex.Storage
 			// price implied by the sum; a sale of 3 at 10.00 with sum 29.99 gives 10.00, which
 			// still misses, so it falls back to amount 1 at 29.99.
 			if (Math.Round(discountPrice * amount, 2, MidpointRounding.AwayFromZero) != sale.Sum) {
-				// Divides by the unrounded amount, so a sale with a null or zero amount throws
-				// DivideByZeroException when this branch is reached.
-				var realDiscountPrice = Math.Round((sale.Sum ?? 0) / (sale.Amount ?? 0), 2, MidpointRounding.AwayFromZero);
+				// A sale with a null or zero amount has no implied price and falls back to amount 1.
+				var realDiscountPrice = (sale.Amount ?? 0) == 0 ? 0 : Math.Round((sale.Sum ?? 0) / (sale.Amount ?? 0), 2, MidpointRounding.AwayFromZero);
 				if (Math.Round(realDiscountPrice * amount, 2, MidpointRounding.AwayFromZero) == sale.Sum) {
 					discountPrice = realDiscountPrice;
 				} else {
