@@ -66,9 +66,9 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex
 		/// </summary>
 		public bool Wait(TSource source, TimeSpan timeout)
 		{
-			var noDataEvent = new ManualResetEvent(false);
-			var successEvent = new ManualResetEvent(false);
-			var errorEvent = new ManualResetEvent(false);
+			using var noDataEvent = new ManualResetEvent(false);
+			using var successEvent = new ManualResetEvent(false);
+			using var errorEvent = new ManualResetEvent(false);
 
 			DeviceException deviceExceiption = null;
 			var lockObj = new object();
@@ -109,6 +109,9 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex
 				WakeUp();
 				var waitHandles = new WaitHandle[] {noDataEvent, successEvent, errorEvent};
 				var index = WaitHandle.WaitAny(waitHandles, timeout);
+				// A handler still running after a timeout sets no event once they are disposed.
+				lock (lockObj)
+					signaled = true;
 				if (index == waitHandles.IndexOf(errorEvent))
 					throw ExceptionHelper.PrepareForRethrow(deviceExceiption);
 				return index != WaitHandle.WaitTimeout;
