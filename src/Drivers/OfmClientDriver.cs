@@ -105,7 +105,8 @@ namespace Brarovo.Front.Api.UzFiscalModuleDalvobex.Drivers
                 // IOException after 20 seconds, which is then reported as a request error.
                 stream.ReadTimeout = StreamReadTimeout;
                 // The whole frame is read, however it arrives: the sync byte and the 4-byte payload
-                // length, then the payload. A reply without the sync byte goes on as it is.
+                // length, then the payload. A reply without the sync byte goes to the deserializer as
+                // it is, which refuses it.
                 var header = Read(5);
                 var length = header[0] == ServerSerializer.SyncByte ? (int)CommonUtils.DeserializeNumber(header.Skip(1), 4) : 0;
                 var responseBytes = header.Concat(Read(length)).ToArray();
